@@ -17,7 +17,7 @@ namespace ValtaTor
         {
             // A previous updater named by --wait-updater-pid must exit within 30 seconds before
             // this one runs, so two updaters never overlap.
-            if (!WaitForPreviousUpdaterExit(GetProcessIdArgument(args, WaitForUpdaterProcessPrefix)))
+            if (!WaitForProcessExit(GetProcessIdArgument(args, WaitForUpdaterProcessPrefix), 30000))
             {
                 MessageBox.Show("旧的 Neobreach 更新器未能及时退出，请稍后重试。", "Neobreach 更新器",
                     MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -69,7 +69,7 @@ namespace ValtaTor
             return 0;
         }
 
-        private static bool WaitForPreviousUpdaterExit(int processId)
+        internal static bool WaitForProcessExit(int processId, int millisecondsTimeout)
         {
             // A zero id or this process's own id means there is nothing to wait for.
             if (processId <= 0 || processId == Process.GetCurrentProcess().Id) return true;
@@ -77,7 +77,7 @@ namespace ValtaTor
             {
                 using (Process process = Process.GetProcessById(processId))
                 {
-                    return process.HasExited || process.WaitForExit(30000);
+                    return process.HasExited || process.WaitForExit(millisecondsTimeout);
                 }
             }
             catch (ArgumentException)

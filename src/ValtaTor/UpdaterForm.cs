@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Garrato.UpdateSecurity;
@@ -147,7 +147,7 @@ namespace ValtaTor
             if (waitForProcessId > 0)
             {
                 SetStatus("正在等待程序退出…");
-                WaitForProcessExit(waitForProcessId);
+                Program.WaitForProcessExit(waitForProcessId, Timeout.Infinite);
             }
             SetStatus("正在安装更新…");
             try
@@ -199,25 +199,6 @@ namespace ValtaTor
         {
             return string.Equals(ManifestSignatureVerifier.ComputeSha256Hex(data), sha256.Trim(),
                 StringComparison.OrdinalIgnoreCase);
-        }
-
-        private static void WaitForProcessExit(int processId)
-        {
-            // Waiting on this process's own id would never end.
-            if (processId == Process.GetCurrentProcess().Id) return;
-            try
-            {
-                using (Process process = Process.GetProcessById(processId))
-                {
-                    process.WaitForExit();
-                }
-            }
-            catch (ArgumentException)
-            {
-            }
-            catch (InvalidOperationException)
-            {
-            }
         }
 
         private static void WriteFile(string path, byte[] data)
